@@ -4,6 +4,7 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using Xunit;
@@ -114,45 +115,45 @@ public class JobTests {
     }
 
     [Fact]
-    public void DownloadWithAWrongHashFails() {
+    public async Task DownloadWithAWrongHashFails() {
         string root = NewRoot();
         Launcher launcher = new Launcher(root);
         Release release = Channel(launcher);
         release.Files[0].Sha256 = release.Files[1].Sha256;
-        IOException error = Assert.Throws<IOException>(() => launcher.Sync(release, new NoProgress(), CancellationToken.None, false).GetAwaiter().GetResult());
+        IOException error = await Assert.ThrowsAsync<IOException>(() => launcher.Sync(release, new NoProgress(), CancellationToken.None, false));
         Assert.StartsWith("Falha ao obter cyrobex-core-1.0.jar.", error.Message);
         Assert.Null(launcher.Installed());
     }
 
     [Fact]
-    public void DroppedFileIsRemovedOnlyWhileUnmodified() {
+    public async Task DroppedFileIsRemovedOnlyWhileUnmodified() {
         foreach (bool modified in new[] { false, true }) {
             Launcher launcher = new Launcher(NewRoot());
             string dropped = Path.Combine(launcher.Game, "config", "cyrobex-client.toml");
-            launcher.Sync(Seed(), new NoProgress(), CancellationToken.None, false).GetAwaiter().GetResult();
+            await launcher.Sync(Seed(), new NoProgress(), CancellationToken.None, false);
             if (modified) File.AppendAllText(dropped, "# changed by the player\n");
-            launcher.Sync(Channel(launcher), new NoProgress(), CancellationToken.None, false).GetAwaiter().GetResult();
+            await launcher.Sync(Channel(launcher), new NoProgress(), CancellationToken.None, false);
             Assert.Equal(modified, File.Exists(dropped));
         }
     }
 
     [Fact]
-    public void FeedOlderThanTheInstalledReleaseIsIgnored() {
+    public async Task FeedOlderThanTheInstalledReleaseIsIgnored() {
         string root = NewRoot();
         Launcher launcher = new Launcher(root);
         Release newer = Channel(launcher); newer.Version = "9.0.0";
         Record(root, newer);
-        Tuple<Release, bool> latest = launcher.Latest().GetAwaiter().GetResult();
+        Tuple<Release, bool> latest = await launcher.Latest();
         Assert.Equal("9.0.0", latest.Item1.Version); Assert.True(latest.Item2);
     }
 
     [Fact]
-    public void UpdateIsRefusedWhilePrismRuns() {
+    public async Task UpdateIsRefusedWhilePrismRuns() {
         string root = NewRoot(), fake = Path.Combine(root + "-bin", "prismlauncher");
         Directory.CreateDirectory(Path.GetDirectoryName(fake)); File.Copy("/bin/sleep", fake);
         Launcher launcher = new Launcher(root);
         using (Process prism = Process.Start(fake, "30")) {
-            try { Assert.Throws<InvalidOperationException>(() => launcher.Sync(Channel(launcher), new NoProgress(), CancellationToken.None, true).GetAwaiter().GetResult()); }
+            try { await Assert.ThrowsAsync<InvalidOperationException>(() => launcher.Sync(Channel(launcher), new NoProgress(), CancellationToken.None, true)); }
             finally { prism.Kill(); }
         }
         Assert.Null(launcher.Installed());

@@ -18,19 +18,15 @@ public class JobTests {
     static string Stubs { get { string d = AppDomain.CurrentDomain.BaseDirectory; while (!Directory.Exists(Path.Combine(d, "stubs"))) d = Path.GetDirectoryName(d); return Path.Combine(d, "stubs"); } }
     static Release Channel(Launcher launcher) { return launcher.Latest().GetAwaiter().GetResult().Item1; }
     static void Record(string root, Release release) { Directory.CreateDirectory(root); File.WriteAllText(Path.Combine(root, "installed.json"), new JavaScriptSerializer().Serialize(release)); }
-    static void Until(Func<bool> done) { DateTime end = DateTime.UtcNow.AddSeconds(30); while (!done()) { if (DateTime.UtcNow > end) throw new TimeoutException(); Application.DoEvents(); Thread.Sleep(20); } }
+    static void Until(Func<bool> done) { DateTime end = DateTime.UtcNow.AddSeconds(60); while (!done()) { if (DateTime.UtcNow > end) throw new TimeoutException(); Application.DoEvents(); Thread.Sleep(20); } }
     static T Field<T>(MainWindow window, string name) { return (T)typeof(MainWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window); }
 
     /// <summary>
-    /// Pumps the window's messages until it is idle again: no query or install running and the
+    /// Pumps the window's messages (see Until) until it is idle again: no query or install running and the
     /// play button enabled.
     /// </summary>
     static void WaitIdle(MainWindow window) {
-        DateTime end = DateTime.UtcNow.AddSeconds(60);
-        do {
-            if (DateTime.UtcNow > end) throw new TimeoutException(Field<Label>(window, "status").Text);
-            Application.DoEvents(); Thread.Sleep(10);
-        } while (Field<bool>(window, "busy") || !Field<Button>(window, "play").Enabled || !Field<Button>(window, "refresh").Enabled);
+        Until(() => !Field<bool>(window, "busy") && Field<Button>(window, "play").Enabled && Field<Button>(window, "refresh").Enabled);
     }
 
     [Fact]

@@ -22,8 +22,8 @@ public class JobTests {
     static T Field<T>(MainWindow window, string name) { return (T)typeof(MainWindow).GetField(name, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(window); }
 
     /// <summary>
-    /// Pumps the window's messages (see Until) until it is idle again: no query or install running and the
-    /// play button enabled.
+    /// Pumps the window's messages (see Until) until it is idle again: no query or install running
+    /// and the play and refresh buttons enabled.
     /// </summary>
     static void WaitIdle(MainWindow window) {
         Until(() => !Field<bool>(window, "busy") && Field<Button>(window, "play").Enabled && Field<Button>(window, "refresh").Enabled);
@@ -35,21 +35,22 @@ public class JobTests {
         File.Move(feed, feed + ".off");
         try { Assert.Equal(0, Program.Main(new[] { "--test", root, report })); } finally { File.Move(feed + ".off", feed); }
         Assert.Equal("1.0.0 | 1 arquivos | Feed=False", File.ReadAllText(report));
-        Assert.True(File.Exists(Path.Combine(root, "prism", "instances", "Cyrobex", ".minecraft", "config", "cyrobex-client.toml")));
+        Assert.True(File.Exists(Path.Combine(new Launcher(root).Game, "config", "cyrobex-client.toml")));
     }
 
     [Fact]
     public void TestSwitchWithChannelUpInstallsTheChannelRelease() {
-        string root = NewRoot(), report = root + ".txt", game = Path.Combine(root, "prism", "instances", "Cyrobex", ".minecraft");
+        string root = NewRoot(), report = root + ".txt";
         Assert.Equal(0, Program.Main(new[] { "--test", root, report }));
         Assert.Equal("1.1.0 | 3 arquivos | Feed=True", File.ReadAllText(report));
-        foreach (string file in new[] { "mods/cyrobex-core-1.0.jar", "mods/priletia-extras-1.0.jar", "config/cyrobex-common.toml" }) Assert.True(File.Exists(Path.Combine(game, file)), file);
-        Assert.Equal("1.1.0", new Launcher(root).Installed().Version);
+        Launcher launcher = new Launcher(root);
+        foreach (string file in new[] { "mods/cyrobex-core-1.0.jar", "mods/priletia-extras-1.0.jar", "config/cyrobex-common.toml" }) Assert.True(File.Exists(Path.Combine(launcher.Game, file)), file);
+        Assert.Equal("1.1.0", launcher.Installed().Version);
     }
 
     [Fact]
     public void TestRuntimeSwitchUnpacksPrismAndJava() {
-        string root = NewRoot(), report = root + ".txt", instance = Path.Combine(root, "prism", "instances", "Cyrobex");
+        string root = NewRoot(), report = root + ".txt", instance = new Launcher(root).Instance;
         Assert.Equal(0, Program.Main(new[] { "--test-runtime", root, report }));
         Assert.Equal(Path.Combine(root, "runtime", "prism", "prismlauncher.exe"), File.ReadAllText(report));
         string java = File.ReadAllLines(Path.Combine(instance, "instance.cfg")).Single(l => l.StartsWith("JavaPath=")).Substring(9);
@@ -71,14 +72,15 @@ public class JobTests {
 
     [Fact]
     public void PlayButtonInstallsPreparesAndStartsPrism() {
-        string root = NewRoot(), log = Path.Combine(root, "prism", "prism-stub.log");
-        using (MainWindow window = new MainWindow(new Launcher(root))) {
+        Launcher launcher = new Launcher(NewRoot());
+        string log = Path.Combine(launcher.PrismData, "prism-stub.log");
+        using (MainWindow window = new MainWindow(launcher)) {
             window.Show(); WaitIdle(window);
             Field<Button>(window, "play").PerformClick(); WaitIdle(window);
             Assert.Equal("Jogar", Field<Button>(window, "play").Text);
-            Assert.True(File.Exists(Path.Combine(root, "prism", "instances", "Cyrobex", ".minecraft", "mods", "cyrobex-core-1.0.jar")));
+            Assert.True(File.Exists(Path.Combine(launcher.Game, "mods", "cyrobex-core-1.0.jar")));
             Until(() => File.Exists(log));
-            Assert.Contains("-d " + Path.Combine(root, "prism") + " --launch Cyrobex --server localhost:25565", File.ReadAllText(log));
+            Assert.Contains("-d " + launcher.PrismData + " --launch Cyrobex --server localhost:25565", File.ReadAllText(log));
         }
     }
 

@@ -113,6 +113,19 @@ public class JobTests {
     }
 
     [Fact]
+    public void ModIsReusedFromACurseForgeProfileWhenTheCdnLacksIt() {
+        string root = NewRoot(), home = root + "-home", report = root + ".txt", served = Path.Combine(Stubs, "www", "mods", "cyrobex-core-1.0.jar");
+        string profile = Path.Combine(home, "curseforge", "minecraft", "Instances", "Priletia Remix", "mods");
+        Directory.CreateDirectory(profile); File.Move(served, Path.Combine(profile, "cyrobex-core-1.0.jar"));
+        ProcessStartInfo start = new ProcessStartInfo("mono", "\"" + typeof(Launcher).Assembly.Location + "\" --test \"" + root + "\" \"" + report + "\"") { UseShellExecute = false };
+        start.EnvironmentVariables["HOME"] = home;
+        try { using (Process test = Process.Start(start)) { test.WaitForExit(); Assert.Equal(0, test.ExitCode); } }
+        finally { File.Copy(Path.Combine(profile, "cyrobex-core-1.0.jar"), served); }
+        Assert.Equal("1.1.0 | 3 arquivos | Feed=True", File.ReadAllText(report));
+        Assert.True(File.Exists(Path.Combine(new Launcher(root).Game, "mods", "cyrobex-core-1.0.jar")));
+    }
+
+    [Fact]
     public async Task DownloadWithAWrongHashFails() {
         string root = NewRoot();
         Launcher launcher = new Launcher(root);

@@ -238,7 +238,7 @@ internal sealed class Launcher {
     string ExistingMod(Asset item, IEnumerable<string> profiles) {
         foreach (string profile in profiles) {
             string candidate = Path.Combine(profile, "mods", Path.GetFileName(item.Path));
-            try { if (Matches(candidate, item)) return candidate; } catch (IOException) {}
+            try { if (Matches(candidate, item)) return candidate; } catch (IOException) {} catch (UnauthorizedAccessException) {}
         }
         return null;
     }
@@ -268,8 +268,9 @@ internal sealed class Launcher {
                 }
                 if (!Matches(temp, item)) throw new IOException("Falha ao verificar " + item.Path + ".");
                 // Another task with the same hash may already have filled the cache, so the file
-                // is replaced rather than moved.
-                if (File.Exists(cached)) File.Replace(temp, cached, null); else File.Move(temp, cached);
+                // is replaced rather than moved. If it fills the cache between the check and the
+                // move, its verified copy is kept.
+                if (File.Exists(cached)) File.Replace(temp, cached, null); else try { File.Move(temp, cached); } catch (IOException) { if (!Matches(cached, item)) throw; }
             } finally { if (File.Exists(temp)) File.Delete(temp); }
             return item;
         } finally { pool.Release(); }

@@ -25,7 +25,7 @@ namespace Cyrobex {
 /// </summary>
 internal sealed class Launcher {
     static readonly Assembly App = Assembly.GetExecutingAssembly();
-    static readonly Regex sha = new Regex("^[a-f0-9]{64}$", RegexOptions.CultureInvariant);
+    static readonly Regex ShaPattern = new Regex("^[a-f0-9]{64}$", RegexOptions.CultureInvariant);
     static readonly string[] ModHosts = new string[] { "edge.forgecdn.net", "media.forgecdn.net", "mediafilez.forgecdn.net", "cdn.modrinth.com" };
     static readonly string[] PrismHosts = new string[] { "github.com", "release-assets.githubusercontent.com", "objects.githubusercontent.com" };
     static readonly string[] JavaHosts = new string[] { "cdn.azul.com" };
@@ -111,7 +111,7 @@ internal sealed class Launcher {
         foreach (Asset f in release.Files) {
             if (f == null || string.IsNullOrEmpty(f.Path) || f.Path.Length > 230 || f.Path.Contains("\\") || f.Path.Contains(":") ||
                 f.Path.Split('/').Any(delegate(string s) { return s.Length == 0 || s == "." || s == ".." || s.EndsWith(".") || s.EndsWith(" ") || s.IndexOfAny(Path.GetInvalidFileNameChars()) >= 0; }) ||
-                !paths.Add(f.Path) || !sha.IsMatch(f.Sha256 ?? "") || f.Size < 1 || f.Size > 268435456L) throw new InvalidDataException("Arquivo inválido no canal de atualização.");
+                !paths.Add(f.Path) || !ShaPattern.IsMatch(f.Sha256 ?? "") || f.Size < 1 || f.Size > 268435456L) throw new InvalidDataException("Arquivo inválido no canal de atualização.");
             if (f.Path.StartsWith("mods/", StringComparison.Ordinal) &&
                 f.Path.Count(delegate(char ch) { return ch == '/'; }) == 1 && f.Path.EndsWith(".jar", StringComparison.OrdinalIgnoreCase)) {
                 Uri source;
@@ -132,10 +132,10 @@ internal sealed class Launcher {
 
     internal async Task<Tuple<Release, bool>> Latest() {
         Release installed = Installed();
-        Release cachedOnly = FromFile(CachedPath);
+        Release cached = FromFile(CachedPath);
         // Picks the highest version among the seed, the installed record and the cached feed.
         // Version.Parse cannot fail here because each entry passed Validate.
-        Release fallback = new[] { seed, installed, cachedOnly }.Where(delegate(Release r) { return r != null; }).OrderByDescending(delegate(Release r) { return Version.Parse(r.Version); }).First();
+        Release fallback = new[] { seed, installed, cached }.Where(delegate(Release r) { return r != null; }).OrderByDescending(delegate(Release r) { return Version.Parse(r.Version); }).First();
         try {
             Uri u = new Uri(feed);
             // Only the feed's own host is allowed, so a redirect to another host fails the fetch.
@@ -299,7 +299,7 @@ internal sealed class Launcher {
         } catch {
             // Added copies are deleted first, because File.Move throws if the restored path
             // already exists.
-            foreach (string p in added) { string added_path = FullUnder(Game, p); if (File.Exists(added_path)) File.Delete(added_path); }
+            foreach (string p in added) { string addedPath = FullUnder(Game, p); if (File.Exists(addedPath)) File.Delete(addedPath); }
             foreach (string p in moved) { string backup = FullUnder(transaction, p); if (File.Exists(backup)) File.Move(backup, FullUnder(Game, p)); }
             throw;
         } finally { if (!moved.Any(delegate(string path) { return File.Exists(FullUnder(transaction, path)) && !File.Exists(FullUnder(Game, path)) && !deletes.Any(delegate(Asset d) { return d.Path == path; }); })) TryRemove(transaction); }
@@ -352,7 +352,7 @@ internal sealed class Launcher {
                 foreach (ZipArchiveEntry e in z.Entries) { ct.ThrowIfCancellationRequested(); total += e.Length; if (total > 600L << 20) throw new InvalidDataException("O runtime excede o tamanho previsto."); if (e.Name.Length == 0) continue; string destination = FullUnder(temp, e.FullName); Directory.CreateDirectory(Path.GetDirectoryName(destination)); e.ExtractToFile(destination, false); }
             }
             // Fails unless the archive holds exactly one matching executable.
-            string found_new = Directory.EnumerateFiles(temp, targetExe, SearchOption.AllDirectories).Single(); string relative = found_new.Substring(temp.Length + 1);
+            string extracted = Directory.EnumerateFiles(temp, targetExe, SearchOption.AllDirectories).Single(); string relative = extracted.Substring(temp.Length + 1);
             // The folder exists but has no executable, so it is not overwritten.
             if (Directory.Exists(root)) throw new IOException("A instalação anterior do runtime está incompleta.");
             Directory.Move(temp, root); return Path.Combine(root, relative);
@@ -373,10 +373,10 @@ internal sealed class Launcher {
         AtomicText(Path.Combine(Instance, "mmc-pack.json"), Json().Serialize(new { formatVersion = 1, components = new object[] { new { uid = "net.minecraft", version = r.Minecraft, important = true }, new { uid = "net.minecraftforge", version = r.Forge } } }));
         return prism;
     }
-    internal void Play(string prismPath, Release version) {
+    internal void Play(string prismPath, Release release) {
         // Validate limits the address to letters, digits, dots, hyphens and one colon, so it
         // cannot break the quoting.
-        string args = "-d \"" + PrismData + "\" --launch Cyrobex --server \"" + version.Address + "\"";
+        string args = "-d \"" + PrismData + "\" --launch Cyrobex --server \"" + release.Address + "\"";
         Process.Start(new ProcessStartInfo(prismPath, args) { UseShellExecute = false, WorkingDirectory = Path.GetDirectoryName(prismPath) });
     }
     internal async Task<bool> ServerReachable(Release r) {

@@ -118,13 +118,12 @@ namespace Cyrobex
                 // When Item2 is false, the release came from the saved copy and not the live
                 // channel.
                 status.Text = latest.Item2 ? "Canal de atualização ativo." : "Canal temporariamente indisponível. Versão salva disponível.";
-                Label labelToUpdate = server;
                 // The ping starts before the play button is enabled, but busy stays true until it
                 // finishes, so play clicks are ignored until then.
                 Task<bool> reach = launcher.ServerReachable(selected);
                 play.Enabled = true;
                 bool reachable = await reach;
-                labelToUpdate.Text = (reachable ? "Servidor alcançável   " : "Servidor sem resposta   ") + selected.Address;
+                server.Text = (reachable ? "Servidor alcançável   " : "Servidor sem resposta   ") + selected.Address;
             }
             finally { busy = false; refresh.Enabled = true; }
         }
